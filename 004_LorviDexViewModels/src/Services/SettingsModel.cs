@@ -87,6 +87,9 @@ public class SettingsModel
     /// <summary>Optional text polish after transcription. Default true.</summary>
     public bool IsTextCleaningEnabled { get; set; } = true;
 
+    /// <summary>Hands-free: stop recording when the live transcription detects the end of a turn.</summary>
+    public bool UseFluxAutoStop { get; set; }
+
     // --- Hotkeys -------------------------------------------------------
 
     /// <summary>Recording hotkey key. Default = Space.</summary>

@@ -40,5 +40,6 @@ public enum AudioRecordingErrorType
     DeviceNotFound = 1,
     DeviceBusy = 2,
     PermissionDenied = 3,
-    Unknown = 4
+    Unknown = 4,
+    DriverError = 5
 }
