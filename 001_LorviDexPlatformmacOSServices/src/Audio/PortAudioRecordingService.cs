@@ -123,7 +123,7 @@ public class PortAudioRecordingService : IAudioRecordingService
                 if (deviceIndex < 0)
                 {
                     _logger?.LogError("No microphone available, deviceId: {DeviceId}", deviceId ?? "default");
-                    RecordingError?.Invoke(this, new AudioRecordingError("No microphone available", AudioRecordingErrorType.NoDevice));
+                    RecordingError?.Invoke(this, new AudioRecordingError("No microphone available", AudioRecordingErrorType.NoMicrophoneAvailable));
                     return false;
                 }
 
@@ -149,10 +149,10 @@ public class PortAudioRecordingService : IAudioRecordingService
                     AudioCallback,
                     IntPtr.Zero);
 
-                // The callback may run as soon as Start returns, but it returns Complete until
-                // _isRecording is set on the next line.
-                _stream.Start();
+                // Set before Start: the callback may run at once, and a callback that finds the flag
+                // clear returns Complete, which ends the stream.
                 _isRecording = true;
+                _stream.Start();
 
                 SelectedDevice = new AudioDevice(
                     deviceIndex.ToString(),
@@ -164,6 +164,7 @@ public class PortAudioRecordingService : IAudioRecordingService
             }
             catch (PortAudioException ex)
             {
+                _isRecording = false;
                 _logger?.LogError(ex, "PortAudio error starting recording: {Message}", ex.Message);
                 RecordingError?.Invoke(this, new AudioRecordingError($"Failed to start recording: {ex.Message}", AudioRecordingErrorType.DriverError, ex));
                 return false;

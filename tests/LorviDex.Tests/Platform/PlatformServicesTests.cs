@@ -1,0 +1,141 @@
+using System.Runtime.InteropServices;
+using LorviDex.Platform.macOS.Services.Audio;
+using LorviDex.Platform.macOS.Services.Clipboard;
+using LorviDex.Platform.macOS.Services.Hotkey;
+using LorviDex.Platform.macOS.Services.Input;
+using LorviDex.Platform.macOS.Services.Security;
+using LorviDex.Services.Audio;
+using LorviDex.Services.Auth;
+using LorviDex.Services.Hotkey;
+using LorviDex.Tests.Support;
+
+namespace LorviDex.Tests.Platform;
+
+[Collection(DesktopCollection.Name)]
+public class PlatformServicesTests
+{
+    private readonly Desktop _desktop;
+
+    public PlatformServicesTests(Desktop desktop) => _desktop = desktop;
+
+    [Fact]
+    public async Task Recording_ReturnsWhatTheMicrophonePlayed()
+    {
+        var speech = _desktop.Speech("hello from the microphone");
+        using var audio = new PortAudioRecordingService();
+        var device = Assert.Single(await audio.GetAvailableDevicesAsync(), d => d.Name == "lorvidex_mic");
+        int chunks = 0; float level = 0;
+        audio.AudioChunkAvailable += (_, _) => chunks++;
+        audio.AudioLevelChanged += (_, l) => level = Math.Max(level, l);
+
+        _desktop.SpeakIntoMic(speech);
+        Assert.True(await audio.StartRecordingAsync(device.Id));
+        await Task.Delay(speech.Length * 1000 / 32000 + 500);
+        var result = await audio.StopRecordingAsync();
+
+        Assert.True(chunks > 10, $"chunks {chunks} level {level} bytes {result.AudioData.Length}");
+        Assert.True(level > 0.1);
+        Assert.Equal(16000, result.SampleRate);
+        var start = IndexOf(result.AudioData, speech.AsSpan(4000, 64).ToArray());
+        Assert.True(start >= 4000, "the spoken audio is in the recording");
+        Assert.True(result.AudioData.AsSpan(start - 4000).StartsWith(speech[..^100]));
+    }
+
+    [DllImport("libc", SetLastError = true)]
+    private static extern int setenv(string name, string value, int overwrite);
+
+    [Fact]
+    public async Task Recording_WithoutAMicrophoneRaisesNoMicrophoneAvailable()
+    {
+        // ALSA reads ~/.asoundrc from the native HOME: point it at an empty folder for this instance.
+        var home = Environment.GetEnvironmentVariable("HOME")!;
+        setenv("HOME", _desktop.Work, 1);
+        try
+        {
+            using var audio = new PortAudioRecordingService();
+            AudioRecordingError? error = null;
+            audio.RecordingError += (_, e) => error = e;
+
+            Assert.False(await audio.StartRecordingAsync());
+            Assert.Equal(AudioRecordingErrorType.NoMicrophoneAvailable, error?.ErrorType);
+        }
+        finally
+        {
+            setenv("HOME", home, 1);
+        }
+    }
+
+    [Fact]
+    public async Task Keychain_KeepsTokensAcrossInstances()
+    {
+        await new TokenRefreshService(new KeychainCredentialService()).StoreTokensAsync("a.b.c", "refresh", 3600, "me@example.com");
+
+        var later = new TokenRefreshService(new KeychainCredentialService());
+        Assert.Equal("a.b.c", await later.GetAccessTokenAsync());
+        Assert.Equal("me@example.com", await later.GetUserEmailAsync());
+
+        await later.ClearTokensAsync();
+        Assert.Null(await new KeychainCredentialService().RetrieveAsync("lorvidex_access_token"));
+    }
+
+    [Fact]
+    public async Task Clipboard_RoundTripsText()
+    {
+        var clipboard = new MacClipboardService();
+        await clipboard.SetTextAsync("Grüße \"quoted\"\nsecond line");
+        Assert.Equal("Grüße \"quoted\"\nsecond line", await clipboard.GetTextAsync());
+    }
+
+    [Fact]
+    public async Task Hotkey_PressAndPushToTalkRelease()
+    {
+        using var hotkeys = new SharpHookHotkeyService();
+        var events = new List<string>();
+        hotkeys.HotkeyPressed += (_, e) => { lock (events) events.Add("+" + e.HotkeyId); };
+        hotkeys.HotkeyReleased += (_, e) => { lock (events) events.Add("-" + e.HotkeyId); };
+        await hotkeys.RegisterHotkeyAsync(new HotkeyConfiguration("ptt", KeyCode.Space, ModifierKeys.Control | ModifierKeys.Alt, HotkeyMode.PushToTalk));
+        await hotkeys.RegisterHotkeyAsync(new HotkeyConfiguration("explain", KeyCode.E, ModifierKeys.Control | ModifierKeys.Shift, HotkeyMode.Press));
+        await hotkeys.RegisterHotkeyAsync(new HotkeyConfiguration("gone", KeyCode.R, ModifierKeys.Control | ModifierKeys.Shift, HotkeyMode.Toggle));
+        await hotkeys.UnregisterHotkeyAsync("gone");
+        _ = Task.Run(hotkeys.StartListeningAsync);
+        await Task.Delay(300);
+
+        Desktop.Run("xdotool", "keydown", "ctrl+alt+space");
+        await Task.Delay(150);
+        Desktop.Run("xdotool", "keyup", "alt");
+        Desktop.Run("xdotool", "keyup", "ctrl+space");
+        Desktop.Run("xdotool", "key", "ctrl+shift+r", "ctrl+shift+e", "shift+e");
+        await Task.Delay(300);
+
+        lock (events) Assert.Equal(new[] { "+ptt", "-ptt", "+explain" }, events);
+    }
+
+    [Fact]
+    public async Task Typing_ReachesTheFocusedWindow()
+    {
+        var xev = _desktop.Start("stdbuf", "-oL", "xev", "-event", "keyboard", "-geometry", "200x100+0+0");
+        var typed = new System.Text.StringBuilder();
+        var press = false;
+        xev.OutputDataReceived += (_, e) =>
+        {
+            var line = e.Data ?? "";
+            if (line.StartsWith("Key")) press = line.StartsWith("KeyPress");
+            var match = System.Text.RegularExpressions.Regex.Match(line, "XLookupString gives 1 bytes: \\(..\\) \"(.)\"");
+            if (press && match.Success) lock (typed) typed.Append(match.Groups[1].Value);
+        };
+        xev.BeginOutputReadLine();
+        await Task.Delay(500);
+        Desktop.Run("xdotool", "mousemove", "100", "50");
+
+        await new SharpHookInputSimulator().TypeTextAsync("Hi there!");
+
+        Desktop.WaitUntil(() => { lock (typed) return typed.ToString().Contains("Hi there!"); }, "typed text", 5);
+    }
+
+    private static int IndexOf(byte[] haystack, byte[] needle)
+    {
+        for (int i = 0; i + needle.Length <= haystack.Length; i += 2)
+            if (haystack.AsSpan(i, needle.Length).SequenceEqual(needle)) return i;
+        return -1;
+    }
+}
