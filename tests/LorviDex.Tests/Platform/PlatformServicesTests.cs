@@ -79,6 +79,21 @@ public class PlatformServicesTests
     }
 
     [Fact]
+    public async Task SignIn_CompletesThroughTheBrowserAndStoresTheTokens()
+    {
+        var tokens = new TokenRefreshService(new KeychainCredentialService());
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+
+        var result = await new LorviDex.Platform.macOS.Services.Auth.MacAuthService(tokens).LoginAsync(timeout.Token);
+
+        Assert.True(result.Success, result.Error);
+        Assert.Equal("tester@lorvidex.test", result.Email);
+        Assert.Equal(result.AccessToken, await tokens.GetAccessTokenAsync());
+        Assert.Contains("/auth/desktop?redirect_uri=", _desktop.Log("browser.log"));
+        await tokens.ClearTokensAsync();
+    }
+
+    [Fact]
     public async Task Clipboard_RoundTripsText()
     {
         var clipboard = new MacClipboardService();
@@ -123,7 +138,6 @@ public class PlatformServicesTests
             var match = System.Text.RegularExpressions.Regex.Match(line, "XLookupString gives 1 bytes: \\(..\\) \"(.)\"");
             if (press && match.Success) lock (typed) typed.Append(match.Groups[1].Value);
         };
-        xev.BeginOutputReadLine();
         await Task.Delay(500);
         Desktop.Run("xdotool", "mousemove", "100", "50");
 

@@ -5,13 +5,16 @@ namespace LorviDex.Tests.Support;
 /// <summary>
 /// The machine around the program as it runs here: an Xvfb display, the stand-in host programs
 /// (stubs/bin) first on PATH, the ALSA file microphone and its feeder, and log and keychain
-/// folders of this run. Child processes inherit all of it.
+/// folders of this run, and the backend stand-in (stubs/LorviDexApi) that LORVIDEX_API_URL names.
+/// Child processes inherit all of it.
 /// </summary>
 public sealed class Desktop : IDisposable
 {
     public static readonly string RepoRoot = FindRepoRoot();
     public readonly string Work = Directory.CreateTempSubdirectory("lorvidex-test").FullName;
     public readonly string MicFifo;
+    public readonly string ApiUrl;
+    public readonly HttpClient Api;
     private readonly List<Process> _processes = new();
 
     public Desktop()
@@ -30,7 +33,42 @@ public sealed class Desktop : IDisposable
         MicFifo = "/tmp/lorvidex-mic.raw";
         Start(Path.Combine(RepoRoot, "stubs", "mic", "lorvidex-mic"), MicFifo);
 
+        var port = FreePort();
+        ApiUrl = $"http://127.0.0.1:{port}";
+        var api = Directory.GetFiles(Path.Combine(RepoRoot, "stubs", "LorviDexApi", "bin"), "LorviDexApi.dll", SearchOption.AllDirectories)
+            .OrderByDescending(File.GetLastWriteTimeUtc).First();
+        Start("dotnet", api, "--urls", ApiUrl);
+        Environment.SetEnvironmentVariable("LORVIDEX_API_URL", ApiUrl);
+        Api = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { BaseAddress = new Uri(ApiUrl) };
+
         WaitUntil(() => Run("xdpyinfo").ExitCode == 0 && File.Exists(MicFifo), "Xvfb and the microphone feeder");
+        WaitUntil(() => { try { return Api.GetAsync("/stub/account").Result.IsSuccessStatusCode; } catch { return false; } }, "the backend stand-in");
+    }
+
+    /// <summary>An access token the stand-in issued, taken from its sign-in redirect.</summary>
+    public string SignIn()
+    {
+        var response = Api.GetAsync("/auth/desktop?redirect_uri=" + Uri.EscapeDataString("http://127.0.0.1:9/callback")).Result;
+        var query = System.Web.HttpUtility.ParseQueryString(response.Headers.Location!.Query);
+        return query["access_token"]!;
+    }
+
+    /// <summary>Sets the stand-in's account state (tier, inviteState, usedSeconds, flatUsage, …).</summary>
+    public System.Text.Json.Nodes.JsonObject Account(object? changes = null)
+    {
+        var response = changes == null
+            ? Api.GetAsync("/stub/account").Result
+            : Api.PostAsync("/stub/account", System.Net.Http.Json.JsonContent.Create(changes)).Result;
+        return (System.Text.Json.Nodes.JsonObject)System.Text.Json.Nodes.JsonNode.Parse(response.Content.ReadAsStringAsync().Result)!;
+    }
+
+    private static int FreePort()
+    {
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
     }
 
     /// <summary>Speech made with espeak-ng, as 16 kHz mono 16-bit PCM.</summary>
@@ -62,7 +100,10 @@ public sealed class Desktop : IDisposable
         var start = new ProcessStartInfo(fileName) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (var arg in args) start.ArgumentList.Add(arg);
         var process = Process.Start(start)!;
+        // Both streams are drained, so a chatty process never blocks on a full pipe.
+        process.OutputDataReceived += (_, _) => { };
         process.ErrorDataReceived += (_, _) => { };
+        process.BeginOutputReadLine();
         process.BeginErrorReadLine();
         _processes.Add(process);
         return process;
