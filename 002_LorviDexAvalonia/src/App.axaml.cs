@@ -353,6 +353,9 @@ public class App : Application
         }
       };
 
+      // Handle Start Recording - a toggle press, behind the same waitlist gate as the hotkey
+      _trayIconViewModel.ToggleRecordingRequested += (_, _) => _ = HandleTrayRecordingToggleAsync();
+
       // Handle quit
       _trayIconViewModel.QuitRequested += (_, _) =>
       {
@@ -469,8 +472,9 @@ public class App : Application
 
     private void ConfigureServices(IServiceCollection services)
     {
-      // Register platform-specific implementations
-      if (OperatingSystem.IsMacOS())
+      // Register platform-specific implementations (the macOS services run on Linux through
+      // the host-program stand-ins)
+      if (OperatingSystem.IsMacOS() || OperatingSystem.IsLinux())
       {
         // macOS platform services - must be registered BEFORE ViewModels
         services.AddSingleton<LorviDex.Services.Security.ICredentialStorageService, KeychainCredentialService>();
@@ -667,9 +671,9 @@ public class App : Application
       // When settings are missing, the defaults are Space with Control+Option in push-to-talk
       // mode. A null settings object gives the same push-to-talk fallback as the press handler
       // uses.
-      var key = settings?.RecordingHotkeyKey ?? KeyCode.VcSpace;
+      var key = settings?.RecordingHotkeyKey ?? KeyCode.Space;
       var modifiers = settings?.RecordingHotkeyModifiers
-        ?? (ModifierKeys.Control | ModifierKeys.Option);
+        ?? (ModifierKeys.Control | ModifierKeys.Alt);
       var isPttValue = settings?.IsPushToTalk ?? true;
       var mode = isPttValue
         ? HotkeyMode.PushToTalk
@@ -722,6 +726,7 @@ public class App : Application
 
         // Wire up Flux auto-stop
         _transcriptionPipeline.UseFluxAutoStop = settings.UseFluxAutoStop;
+        _transcriptionPipeline.EnableTextCleaning = settings.IsTextCleaningEnabled;
 
         // Wire keyterms from the vocabulary in settings
         _transcriptionPipeline.FluxKeyterms =
@@ -904,6 +909,42 @@ public class App : Application
       catch (Exception ex)
       {
         logger?.LogError(ex, "[Hotkey] Press action failed");
+      }
+      finally
+      {
+        _hotkeyLock.Release();
+      }
+    }
+
+    /// <summary>
+    /// The tray's Start Recording: starts a recording, or stops the one running. Inert until
+    /// sign-in has started the recording services, and behind the waitlist gate.
+    /// </summary>
+    private async System.Threading.Tasks.Task HandleTrayRecordingToggleAsync()
+    {
+      if (_transcriptionPipeline == null) return;
+      if (_inviteWaitlisted)
+      {
+        HandleWaitlistedHotkey();
+        return;
+      }
+
+      await _hotkeyLock.WaitAsync().ConfigureAwait(false);
+      try
+      {
+        var controller = Services?.GetService<ILorviDexController>();
+        var stateMachine = Services?.GetService<RecordingStateMachine>();
+        if (controller == null || stateMachine == null) return;
+
+        var result = stateMachine.IsRecording
+          ? await controller.StopTranscriptionAsync().ConfigureAwait(false)
+          : await controller.StartTranscriptionAsync().ConfigureAwait(false);
+        Services?.GetService<ILogger<App>>()?.LogInformation(
+          "[Tray] Recording toggle: Success={Success} Status={Status}", result.Success, result.Status);
+      }
+      catch (Exception ex)
+      {
+        Log.Error(ex, "[Tray] Recording toggle failed");
       }
       finally
       {

@@ -33,7 +33,7 @@ public class LorviDexTranscriptionApiClient : ITranscriptionApiClient, ISubscrip
 
         _httpClient = new HttpClient
         {
-            BaseAddress = new Uri(ApiBaseUrl),
+            BaseAddress = new Uri(LorviDex.Services.BackendUrl.Resolve(ApiBaseUrl)),
             Timeout = TimeSpan.FromMinutes(2)
         };
 

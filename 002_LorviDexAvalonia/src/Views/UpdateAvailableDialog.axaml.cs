@@ -47,13 +47,13 @@ public partial class UpdateAvailableDialog : AppWindow
         return dlg;
     }
 
-    public static UpdateAvailableDialog ForError(string currentVersion, string error)
+    public static UpdateAvailableDialog ForError(string currentVersion, string reason)
     {
         var dlg = new UpdateAvailableDialog
         {
             HeadlineText = { Text = "Couldn't check for updates" },
             SubheadText  = { Text = $"You're on v{currentVersion}." },
-            BodyText     = { Text = $"{error}\n\nYou can also check for updates manually on the website." },
+            BodyText     = { Text = $"{reason}\n\nYou can also check for updates manually on the website." },
         };
         dlg.PrimaryButton.Content = "Open website";
         dlg.LaterButton.Content   = "Close";
