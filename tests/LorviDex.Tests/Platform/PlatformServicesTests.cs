@@ -44,11 +44,22 @@ public class PlatformServicesTests
     [DllImport("libc", SetLastError = true)]
     private static extern int setenv(string name, string value, int overwrite);
 
+    [DllImport("libc")]
+    private static extern IntPtr getenv(string name);
+
     [Fact]
     public async Task Recording_WithoutAMicrophoneRaisesNoMicrophoneAvailable()
     {
         // ALSA reads ~/.asoundrc from the native HOME: point it at an empty folder for this instance.
-        var home = Environment.GetEnvironmentVariable("HOME")!;
+        // PortAudio lists devices when its first user initializes it: let every other user go
+        // first (the app's own recording service may hold it), and take them back after.
+        int users = 0;
+        while (true)
+        {
+            try { PortAudioSharp.PortAudio.Terminate(); users++; }
+            catch (PortAudioSharp.PortAudioException) { break; }
+        }
+        var home = Marshal.PtrToStringUTF8(getenv("HOME"))!;
         setenv("HOME", _desktop.Work, 1);
         try
         {
@@ -62,6 +73,7 @@ public class PlatformServicesTests
         finally
         {
             setenv("HOME", home, 1);
+            for (int i = 0; i < users; i++) PortAudioSharp.PortAudio.Initialize();
         }
     }
 

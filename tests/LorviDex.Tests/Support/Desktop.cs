@@ -25,11 +25,14 @@ public sealed class Desktop : IDisposable
         Environment.SetEnvironmentVariable("PATH", Path.Combine(RepoRoot, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
         Environment.SetEnvironmentVariable("LORVIDEX_STUB_LOG", Path.Combine(Work, "log"));
         Environment.SetEnvironmentVariable("LORVIDEX_KEYCHAIN_DIR", Path.Combine(Work, "keychain"));
+        // The app's settings, logs and LaunchAgent go under this run's folder.
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Work, "config"));
 
         // The ALSA device reads the fixed FIFO its asoundrc names.
         var asoundrc = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".asoundrc");
         if (!File.Exists(asoundrc) || !File.ReadAllText(asoundrc).Contains("lorvidex_mic"))
             File.AppendAllText(asoundrc, File.ReadAllText(Path.Combine(RepoRoot, "stubs", "mic", "asoundrc")));
+        Environment.SetEnvironmentVariable("HOME", Path.Combine(Work, "home"));
         MicFifo = "/tmp/lorvidex-mic.raw";
         Start(Path.Combine(RepoRoot, "stubs", "mic", "lorvidex-mic"), MicFifo);
 
@@ -62,7 +65,7 @@ public sealed class Desktop : IDisposable
         return (System.Text.Json.Nodes.JsonObject)System.Text.Json.Nodes.JsonNode.Parse(response.Content.ReadAsStringAsync().Result)!;
     }
 
-    private static int FreePort()
+    public static int FreePort()
     {
         var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
         probe.Start();
@@ -127,6 +130,17 @@ public sealed class Desktop : IDisposable
         {
             if (DateTime.UtcNow > deadline) throw new TimeoutException($"Waited {seconds} s for {what}");
             Thread.Sleep(100);
+        }
+    }
+
+    /// <summary>Polls without blocking the thread, for tests that run on the UI thread.</summary>
+    public static async Task WaitUntilAsync(Func<Task<bool>> condition, string what, int seconds = 20)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(seconds);
+        while (!await condition())
+        {
+            if (DateTime.UtcNow > deadline) throw new TimeoutException($"Waited {seconds} s for {what}");
+            await Task.Delay(100);
         }
     }
 
