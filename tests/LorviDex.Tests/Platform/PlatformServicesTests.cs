@@ -30,7 +30,8 @@ public class PlatformServicesTests
 
         _desktop.SpeakIntoMic(speech);
         Assert.True(await audio.StartRecordingAsync(device.Id));
-        await Task.Delay(speech.Length * 1000 / 32000 + 500);
+        Desktop.WaitUntil(() => Directory.GetFiles(_desktop.MicFifo + ".queue").Length == 0, "the microphone to play the speech");
+        await Task.Delay(300);
         var result = await audio.StopRecordingAsync();
 
         Assert.True(chunks > 10, $"chunks {chunks} level {level} bytes {result.AudioData.Length}");

@@ -46,6 +46,21 @@ public sealed class Desktop : IDisposable
 
         WaitUntil(() => Run("xdpyinfo").ExitCode == 0 && File.Exists(MicFifo), "Xvfb and the microphone feeder");
         WaitUntil(() => { try { return Api.GetAsync("/stub/account").Result.IsSuccessStatusCode; } catch { return false; } }, "the backend stand-in");
+
+        // The headless app builds its services with this environment.
+        global::Avalonia.Headless.HeadlessUnitTestSession.GetOrStartForAssembly(typeof(Desktop).Assembly);
+    }
+
+    /// <summary>Starts the program itself on the Xvfb display, as the README's command does.</summary>
+    public Process StartApp() => Start("dotnet", Path.Combine(RepoRoot, "002_LorviDexAvalonia", "bin",
+        Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/')))!, "net10.0", "LorviDex.Avalonia.dll"));
+
+    /// <summary>Waits for a window with exactly this title and returns its id.</summary>
+    public static string WaitForWindow(string title, int seconds = 30)
+    {
+        string id = "";
+        WaitUntil(() => (id = Run("xdotool", "search", "--onlyvisible", "--name", $"^{title}$").Output.Trim()).Length > 0, $"the window '{title}'", seconds);
+        return id.Split('\n')[0];
     }
 
     /// <summary>An access token the stand-in issued, taken from its sign-in redirect.</summary>

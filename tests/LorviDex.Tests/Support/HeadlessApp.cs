@@ -7,7 +7,8 @@ namespace LorviDex.Tests.Support;
 
 /// <summary>
 /// Runs the real App headless: its Initialize and OnFrameworkInitializationCompleted build the
-/// same service container the program uses (App.Services).
+/// service container the program uses (App.Services). Windows and sign-in are tried in the real
+/// program instead (<see cref="Desktop.StartApp"/>).
 /// </summary>
 public static class HeadlessApp
 {
