@@ -17,18 +17,20 @@ public class AppStartAndUpdateTests
     {
         var tokens = new TokenRefreshService(new KeychainCredentialService());
         await tokens.StoreTokensAsync("expired", "refresh", 60, null);
-        using (var app = _desktop.StartApp())
+        var app = _desktop.StartApp();
+        try
         {
             Desktop.WaitForWindow("Welcome to LorviDex");
-            app.Kill(entireProcessTree: true);
-        }
+            Desktop.StopApp(app);
 
-        await tokens.StoreTokensAsync(_desktop.SignIn(), "refresh", 3600, "tester@lorvidex.test");
-        using (var app = _desktop.StartApp())
-        {
+            await tokens.StoreTokensAsync(_desktop.SignIn(), "refresh", 3600, "tester@lorvidex.test");
+            app = _desktop.StartApp();
             Desktop.WaitForWindow("LorviDex");
             Assert.Empty(Desktop.Run("xdotool", "search", "--name", "^Welcome to LorviDex$").Output.Trim());
-            app.Kill(entireProcessTree: true);
+        }
+        finally
+        {
+            Desktop.StopApp(app);
         }
     }
 

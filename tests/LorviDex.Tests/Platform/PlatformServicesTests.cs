@@ -131,9 +131,11 @@ public class PlatformServicesTests
         Desktop.Run("xdotool", "keydown", "ctrl+alt+space");
         await Task.Delay(150);
         Desktop.Run("xdotool", "keyup", "alt");
+        await Task.Delay(150);
         Desktop.Run("xdotool", "keyup", "ctrl+space");
-        Desktop.Run("xdotool", "key", "ctrl+shift+r", "ctrl+shift+e", "shift+e");
-        await Task.Delay(300);
+        Desktop.Chord("ctrl+shift+r");
+        Desktop.Chord("ctrl+shift+e");
+        Desktop.Chord("shift+e");
 
         lock (events) Assert.Equal(new[] { "+ptt", "-ptt", "+explain" }, events);
     }
@@ -141,22 +143,11 @@ public class PlatformServicesTests
     [Fact]
     public async Task Typing_ReachesTheFocusedWindow()
     {
-        var xev = _desktop.Start("stdbuf", "-oL", "xev", "-event", "keyboard", "-geometry", "200x100+0+0");
-        var typed = new System.Text.StringBuilder();
-        var press = false;
-        xev.OutputDataReceived += (_, e) =>
-        {
-            var line = e.Data ?? "";
-            if (line.StartsWith("Key")) press = line.StartsWith("KeyPress");
-            var match = System.Text.RegularExpressions.Regex.Match(line, "XLookupString gives 1 bytes: \\(..\\) \"(.)\"");
-            if (press && match.Success) lock (typed) typed.Append(match.Groups[1].Value);
-        };
-        await Task.Delay(500);
-        Desktop.Run("xdotool", "mousemove", "100", "50");
+        var typed = _desktop.TypingTarget();
 
         await new SharpHookInputSimulator().TypeTextAsync("Hi there!");
 
-        Desktop.WaitUntil(() => { lock (typed) return typed.ToString().Contains("Hi there!"); }, "typed text", 5);
+        Desktop.WaitUntil(() => typed().Contains("Hi there!"), "typed text", 5);
     }
 
     private static int IndexOf(byte[] haystack, byte[] needle)

@@ -26,13 +26,16 @@ public sealed class Desktop : IDisposable
         Environment.SetEnvironmentVariable("LORVIDEX_STUB_LOG", Path.Combine(Work, "log"));
         Environment.SetEnvironmentVariable("LORVIDEX_KEYCHAIN_DIR", Path.Combine(Work, "keychain"));
         // The app's settings, logs and LaunchAgent go under this run's folder.
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Work, "config"));
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Work, "config")).FullName);
 
         // The ALSA device reads the fixed FIFO its asoundrc names.
         var asoundrc = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".asoundrc");
         if (!File.Exists(asoundrc) || !File.ReadAllText(asoundrc).Contains("lorvidex_mic"))
             File.AppendAllText(asoundrc, File.ReadAllText(Path.Combine(RepoRoot, "stubs", "mic", "asoundrc")));
-        Environment.SetEnvironmentVariable("HOME", Path.Combine(Work, "home"));
+        // Programs started from here get a home of this run, with the microphone device too.
+        var home = Directory.CreateDirectory(Path.Combine(Work, "home")).FullName;
+        File.Copy(Path.Combine(RepoRoot, "stubs", "mic", "asoundrc"), Path.Combine(home, ".asoundrc"));
+        Environment.SetEnvironmentVariable("HOME", home);
         MicFifo = "/tmp/lorvidex-mic.raw";
         Start(Path.Combine(RepoRoot, "stubs", "mic", "lorvidex-mic"), MicFifo);
 
@@ -48,7 +51,45 @@ public sealed class Desktop : IDisposable
         WaitUntil(() => { try { return Api.GetAsync("/stub/account").Result.IsSuccessStatusCode; } catch { return false; } }, "the backend stand-in");
 
         // The headless app builds its services with this environment.
-        global::Avalonia.Headless.HeadlessUnitTestSession.GetOrStartForAssembly(typeof(Desktop).Assembly);
+        global::Avalonia.Headless.HeadlessUnitTestSession.GetOrStartForAssembly(typeof(Desktop).Assembly)
+            .Dispatch(() => { }, CancellationToken.None).Wait();
+        WaitUntil(() => LorviDex.Avalonia.App.Services != null, "the headless app");
+    }
+
+    /// <summary>
+    /// Opens an X window (xev) under the pointer, where keyboard input goes, and returns what has
+    /// been typed into it so far.
+    /// </summary>
+    public Func<string> TypingTarget()
+    {
+        var xev = Start("stdbuf", "-oL", "xev", "-event", "keyboard", "-geometry", "200x100+0+600");
+        var typed = new System.Text.StringBuilder();
+        var press = false;
+        xev.OutputDataReceived += (_, e) =>
+        {
+            var line = e.Data ?? "";
+            if (line.StartsWith("Key")) press = line.StartsWith("KeyPress");
+            var match = System.Text.RegularExpressions.Regex.Match(line, "XLookupString gives 1 bytes: \\(..\\) \"(.)\"");
+            if (press && match.Success) lock (typed) typed.Append(match.Groups[1].Value);
+        };
+        Thread.Sleep(500);
+        Run("xdotool", "mousemove", "100", "650");
+        return () => { lock (typed) return typed.ToString(); };
+    }
+
+    /// <summary>Holds a chord (xdotool names, e.g. "ctrl+alt+space") long enough for the hook to see it.</summary>
+    public static void Chord(string keys)
+    {
+        Run("xdotool", "keydown", keys);
+        Thread.Sleep(150);
+        Run("xdotool", "keyup", keys);
+        Thread.Sleep(150);
+    }
+
+    public static void StopApp(Process app)
+    {
+        app.Kill(entireProcessTree: true);
+        app.WaitForExit();
     }
 
     /// <summary>Starts the program itself on the Xvfb display, as the README's command does.</summary>
@@ -99,9 +140,10 @@ public sealed class Desktop : IDisposable
         return File.ReadAllBytes(raw);
     }
 
-    /// <summary>Plays audio into the microphone at the next recording.</summary>
+    /// <summary>Plays audio into the microphone at the next recording, instead of anything queued.</summary>
     public void SpeakIntoMic(byte[] pcm)
     {
+        foreach (var stale in Directory.GetFiles(MicFifo + ".queue")) File.Delete(stale);
         var queued = Path.Combine(MicFifo + ".queue", $"{DateTime.UtcNow.Ticks}.raw");
         File.WriteAllBytes(queued + ".tmp", pcm);
         File.Move(queued + ".tmp", queued);
