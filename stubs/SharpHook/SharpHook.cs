@@ -130,15 +130,16 @@ namespace SharpHook
     }
 
     /// <summary>
-    /// Sends keys and text to the focused window through xdotool.
+    /// Sends keys and text to the focused window through xdotool. Modifiers the user still holds
+    /// are lifted while it sends, so a chord goes out exactly as given.
     /// </summary>
     public sealed class EventSimulator
     {
-        public void SimulateKeyPress(KeyCode key) => Xdotool("keydown", KeySymbols.NameOf(key)!);
+        /// <summary>Presses the keys together and lets them go, e.g. Control and C.</summary>
+        public void SimulateKeyStroke(params KeyCode[] keys)
+            => Xdotool("key", "--clearmodifiers", string.Join("+", keys.Select(k => KeySymbols.NameOf(k)!)));
 
-        public void SimulateKeyRelease(KeyCode key) => Xdotool("keyup", KeySymbols.NameOf(key)!);
-
-        public void SimulateTextEntry(string text) => Xdotool("type", "--delay", "2", "--", text);
+        public void SimulateTextEntry(string text) => Xdotool("type", "--clearmodifiers", "--delay", "2", "--", text);
 
         private static void Xdotool(params string[] args)
         {

@@ -78,12 +78,31 @@ public sealed class Desktop : IDisposable
     }
 
     /// <summary>Holds a chord (xdotool names, e.g. "ctrl+alt+space") long enough for the hook to see it.</summary>
-    public static void Chord(string keys)
+    public static void Chord(string keys, int holdMs = 150)
     {
         Run("xdotool", "keydown", keys);
-        Thread.Sleep(150);
+        Thread.Sleep(holdMs);
         Run("xdotool", "keyup", keys);
         Thread.Sleep(150);
+    }
+
+    /// <summary>A GTK text field (zenity) holding the text, under the pointer; Return ends it and prints its text.</summary>
+    public Process TextField(string text)
+    {
+        var field = Start("zenity", "--entry", "--title=field", "--entry-text=" + text);
+        var id = WaitForWindow("field");
+        Run("xdotool", "mousemove", "--window", id, "60", "60");
+        Thread.Sleep(300);
+        return field;
+    }
+
+    public static string FieldText(Process field)
+    {
+        var text = new System.Text.StringBuilder();
+        field.OutputDataReceived += (_, e) => { if (e.Data != null) lock (text) text.Append(e.Data); };
+        Run("xdotool", "key", "Return");
+        if (field.WaitForExit(5000)) field.WaitForExit();
+        lock (text) return text.ToString();
     }
 
     public static void StopApp(Process app)
