@@ -51,9 +51,12 @@ public struct StreamParameters
     public IntPtr hostApiSpecificStreamInfo;
 }
 
+/// <summary>PaDeviceInfo as PortAudio lays it out; the name is marshalled from UTF-8.</summary>
+[StructLayout(LayoutKind.Sequential)]
 public struct DeviceInfo
 {
-    public string name;
+    public int structVersion;
+    [MarshalAs(UnmanagedType.LPUTF8Str)] public string name;
     public int hostApi;
     public int maxInputChannels;
     public int maxOutputChannels;
@@ -64,12 +67,14 @@ public struct DeviceInfo
     public double defaultSampleRate;
 }
 
+[StructLayout(LayoutKind.Sequential)]
 public struct VersionInfo
 {
     public int versionMajor;
     public int versionMinor;
     public int versionSubMinor;
-    public string versionText;
+    [MarshalAs(UnmanagedType.LPUTF8Str)] public string versionControlRevision;
+    [MarshalAs(UnmanagedType.LPUTF8Str)] public string versionText;
 }
 
 public class PortAudioException : Exception
@@ -106,35 +111,10 @@ public static class PortAudio
         {
             throw new PortAudioException($"No device {device}", -9996);
         }
-        var raw = Marshal.PtrToStructure<Native.PaDeviceInfo>(ptr);
-        return new DeviceInfo
-        {
-            name = Marshal.PtrToStringUTF8(raw.name) ?? "",
-            hostApi = raw.hostApi,
-            maxInputChannels = raw.maxInputChannels,
-            maxOutputChannels = raw.maxOutputChannels,
-            defaultLowInputLatency = raw.defaultLowInputLatency,
-            defaultLowOutputLatency = raw.defaultLowOutputLatency,
-            defaultHighInputLatency = raw.defaultHighInputLatency,
-            defaultHighOutputLatency = raw.defaultHighOutputLatency,
-            defaultSampleRate = raw.defaultSampleRate
-        };
+        return Marshal.PtrToStructure<DeviceInfo>(ptr);
     }
 
-    public static VersionInfo VersionInfo
-    {
-        get
-        {
-            var raw = Marshal.PtrToStructure<Native.PaVersionInfo>(Native.Pa_GetVersionInfo());
-            return new VersionInfo
-            {
-                versionMajor = raw.versionMajor,
-                versionMinor = raw.versionMinor,
-                versionSubMinor = raw.versionSubMinor,
-                versionText = Marshal.PtrToStringUTF8(raw.versionText) ?? ""
-            };
-        }
-    }
+    public static VersionInfo VersionInfo => Marshal.PtrToStructure<VersionInfo>(Native.Pa_GetVersionInfo());
 }
 
 /// <summary>
@@ -204,31 +184,6 @@ public class Stream : IDisposable
 internal static unsafe class Native
 {
     private const string Lib = "libportaudio.so.2";
-
-    [StructLayout(LayoutKind.Sequential)]
-    internal struct PaDeviceInfo
-    {
-        public int structVersion;
-        public IntPtr name;
-        public int hostApi;
-        public int maxInputChannels;
-        public int maxOutputChannels;
-        public double defaultLowInputLatency;
-        public double defaultLowOutputLatency;
-        public double defaultHighInputLatency;
-        public double defaultHighOutputLatency;
-        public double defaultSampleRate;
-    }
-
-    [StructLayout(LayoutKind.Sequential)]
-    internal struct PaVersionInfo
-    {
-        public int versionMajor;
-        public int versionMinor;
-        public int versionSubMinor;
-        public IntPtr versionControlRevision;
-        public IntPtr versionText;
-    }
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     internal delegate int PaStreamCallback(IntPtr input, IntPtr output, nuint frameCount, StreamCallbackTimeInfo* timeInfo, nuint statusFlags, IntPtr userData);
