@@ -167,6 +167,8 @@ public partial class SettingsViewModel : ObservableObject
             }
         }
         SelectedMicrophoneIndex = _settings.AudioDeviceIndex < Microphones.Count ? _settings.AudioDeviceIndex : 0;
+        // Refilling the list clears a bound selection, even when the index itself is unchanged.
+        OnPropertyChanged(nameof(SelectedMicrophoneIndex));
     }
 
     private void ApplyAccount(string? tier, int? usedSeconds, int? limitSeconds, string? inviteState, DateTime? trialEndsAt, int? invitesRemaining)

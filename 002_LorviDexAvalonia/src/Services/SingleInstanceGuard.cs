@@ -12,7 +12,8 @@ namespace LorviDex.Avalonia.Services;
 public class SingleInstanceGuard : IDisposable
 {
     private const string PipeName = "LorviDex-SingleInstance";
-    private const string MutexName = "LorviDex-Instance-Mutex";
+    // Global: on Unix a plain name is seen only within one login session (terminal).
+    private const string MutexName = "Global\\LorviDex-Instance-Mutex";
 
     private Mutex? _mutex;
     private CancellationTokenSource? _cts;

@@ -186,7 +186,8 @@ public partial class SettingsWindow : AppWindow
         var isWaitlisted = _viewModel?.IsWaitlisted ?? false;
         // The lock covers only the Voice to Text page. Without a view model the user counts as not
         // waitlisted, so the overlay stays hidden.
-        FeatureLockOverlay.IsVisible = isWaitlisted && VoiceToTextTab.IsChecked == true;
+        // The page's visibility, not its tab: a newly checked tab reports before the old one unchecks.
+        FeatureLockOverlay.IsVisible = isWaitlisted && VoiceToTextContent.IsVisible;
     }
 
     private void OnViewModelPropertyChanged(object? sender, PropertyChangedEventArgs e)
