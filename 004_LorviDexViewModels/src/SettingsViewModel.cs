@@ -166,9 +166,9 @@ public partial class SettingsViewModel : ObservableObject
                 _logger?.LogWarning(ex, "Listing microphones failed");
             }
         }
-        SelectedMicrophoneIndex = _settings.AudioDeviceIndex < Microphones.Count ? _settings.AudioDeviceIndex : 0;
         // Refilling the list clears a bound selection, even when the index itself is unchanged.
-        OnPropertyChanged(nameof(SelectedMicrophoneIndex));
+        SelectedMicrophoneIndex = -1;
+        SelectedMicrophoneIndex = _settings.AudioDeviceIndex < Microphones.Count ? _settings.AudioDeviceIndex : 0;
     }
 
     private void ApplyAccount(string? tier, int? usedSeconds, int? limitSeconds, string? inviteState, DateTime? trialEndsAt, int? invitesRemaining)
