@@ -86,8 +86,6 @@ public class PortAudioException : Exception
 
 public static class PortAudio
 {
-    public const int NoDevice = -1;
-
     public static void Initialize() => Native.Check(Native.Pa_Initialize(), "Pa_Initialize");
 
     public static void Terminate() => Native.Check(Native.Pa_Terminate(), "Pa_Terminate");

@@ -67,8 +67,6 @@ namespace SharpHook
         public event EventHandler<KeyboardHookEventArgs>? KeyPressed;
         public event EventHandler<KeyboardHookEventArgs>? KeyReleased;
 
-        public bool IsRunning { get; private set; }
-
         /// <summary>Runs the hook on a thread of its own until disposed.</summary>
         public Task RunAsync() => Task.Factory.StartNew(Run, TaskCreationOptions.LongRunning);
 
@@ -81,32 +79,30 @@ namespace SharpHook
             }
             try
             {
-                var keycodes = new Dictionary<KeyCode, int>();
-                foreach (var key in Enum.GetValues<KeyCode>())
+                // Modifiers first: they are reported before other keys go down, and (walking the
+                // list backwards) after they come up, as a chord is pressed and let go.
+                var keycodes = new List<(KeyCode Key, int XCode)>();
+                foreach (var key in Enum.GetValues<KeyCode>().OrderBy(k => k >= KeyCode.VcLeftShift ? 0 : 1))
                 {
                     var name = KeySymbols.NameOf(key);
                     var keysym = name == null ? 0 : X11.XStringToKeysym(name);
                     var xcode = keysym == 0 ? 0 : X11.XKeysymToKeycode(display, keysym);
-                    if (xcode != 0) keycodes[key] = xcode;
+                    if (xcode != 0) keycodes.Add((key, xcode));
                 }
 
                 var previous = new byte[32];
                 var current = new byte[32];
-                IsRunning = true;
                 while (!_stopRequested)
                 {
                     X11.XQueryKeymap(display, current);
-                    // Modifiers are reported before other keys go down and after they come up,
-                    // as a chord is pressed and let go.
-                    foreach (var (key, xcode) in keycodes.OrderBy(k => k.Key >= KeyCode.VcLeftShift ? 0 : 1))
+                    foreach (var (key, xcode) in keycodes)
                     {
-                        bool was = IsDown(previous, xcode), now = IsDown(current, xcode);
-                        if (now && !was) KeyPressed?.Invoke(this, new KeyboardHookEventArgs(key));
+                        if (IsDown(current, xcode) && !IsDown(previous, xcode)) KeyPressed?.Invoke(this, new KeyboardHookEventArgs(key));
                     }
-                    foreach (var (key, xcode) in keycodes.OrderBy(k => k.Key >= KeyCode.VcLeftShift ? 1 : 0))
+                    for (int i = keycodes.Count - 1; i >= 0; i--)
                     {
-                        bool was = IsDown(previous, xcode), now = IsDown(current, xcode);
-                        if (was && !now) KeyReleased?.Invoke(this, new KeyboardHookEventArgs(key));
+                        var (key, xcode) = keycodes[i];
+                        if (IsDown(previous, xcode) && !IsDown(current, xcode)) KeyReleased?.Invoke(this, new KeyboardHookEventArgs(key));
                     }
                     (previous, current) = (current, previous);
                     Thread.Sleep(PollIntervalMs);
@@ -114,7 +110,6 @@ namespace SharpHook
             }
             finally
             {
-                IsRunning = false;
                 X11.XCloseDisplay(display);
             }
         }
