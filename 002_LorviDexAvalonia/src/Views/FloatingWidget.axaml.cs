@@ -65,6 +65,7 @@ public partial class FloatingWidget : Window
     // Accent/normal border brushes
     private static readonly IBrush AccentBorderBrush = new SolidColorBrush(Color.Parse("#7C3AED")); // Violet-600
     private static readonly IBrush NormalBorderBrush = new SolidColorBrush(Color.Parse("#2a2f3a"));
+    private static readonly IBrush ErrorBorderBrush = new SolidColorBrush(ErrorOuter);
 
     public FloatingWidget()
     {
@@ -243,7 +244,8 @@ public partial class FloatingWidget : Window
     }
 
     /// <summary>
-    /// Leaves size and bars as they are; only the dot colour and pulse change.
+    /// Leaves size and bars as they are; the dot and the border take the error colour, so the
+    /// error also shows in the compact view that the state machine's reset to Idle may have left.
     /// </summary>
     private void SetErrorState()
     {
@@ -252,6 +254,12 @@ public partial class FloatingWidget : Window
         // Swap the dot to intense Red
         SetDotColor(ErrorInner, ErrorOuter);
         _recordingDot?.Classes.Remove("pulse");
+
+        if (_mainContainer != null)
+        {
+            _mainContainer.BorderBrush = ErrorBorderBrush;
+            _mainContainer.BorderThickness = new Thickness(1.5);
+        }
     }
 
     public void ShowSuccess()

@@ -1,7 +1,12 @@
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Media;
+using Avalonia.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using LorviDex.Avalonia.Services;
+using LorviDex.Avalonia.Views;
 using LorviDex.Platform.macOS.Services.Audio;
 using LorviDex.Platform.macOS.Services.Platform;
 using LorviDex.Platform.macOS.Services.Security;
@@ -30,7 +35,8 @@ public class DictationTests
     public DictationTests(Desktop desktop)
     {
         _desktop = desktop;
-        new TokenRefreshService(new KeychainCredentialService()).StoreTokensAsync(desktop.SignIn(), "r", 3600, "tester@lorvidex.test").Wait();
+        // Off the UI thread that an [AvaloniaFact] constructs this on.
+        Task.Run(() => new TokenRefreshService(new KeychainCredentialService()).StoreTokensAsync(desktop.SignIn(), "r", 3600, "tester@lorvidex.test")).Wait();
     }
 
     private async Task<(TranscriptionCompletedEventArgs? Done, ShowPreviewEventArgs? Preview)> DictateAsync(byte[]? speech, bool stopByItself = false)
@@ -127,6 +133,18 @@ public class DictationTests
 
         Desktop.WaitUntil(() => error != null, "the error");
         Assert.Equal(RecordingState.Idle, state.CurrentState);
+    }
+
+    [AvaloniaFact]
+    public void Widget_ShowsTheErrorAfterTheStateMachinesResetToIdle()
+    {
+        // The order App hands them on after a failed transcription: OnError's Error and Idle, then
+        // the pipeline's ErrorOccurred.
+        var widget = new FloatingWidget();
+        foreach (var state in new[] { RecordingState.Processing, RecordingState.Error, RecordingState.Idle, RecordingState.Error })
+            widget.SetState(state);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(Color.Parse("#B91C1C"), ((ISolidColorBrush)widget.FindControl<Border>("MainContainer")!.BorderBrush!).Color);
     }
 
     private async Task<JsonObject> RemoteStatusAsync(HttpClient remote)
