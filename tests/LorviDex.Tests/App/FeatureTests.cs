@@ -40,12 +40,23 @@ public sealed class FeatureTests : IDisposable
         Thread.Sleep(300);
     }
 
-    /// <summary>Selects the field's text, then taps the chord as a quick hand would.</summary>
-    private static void SelectAllAndPress(string chord)
+    /// <summary>
+    /// Selects the field's text, then taps the chord as a quick hand would; or, given
+    /// <paramref name="reacted"/>, holds it until the feature has copied: the copy lifts held
+    /// modifiers and puts them back, so a release during it would leave them down.
+    /// </summary>
+    private static void SelectAllAndPress(string chord, Func<bool>? reacted = null)
     {
         Desktop.Run("xdotool", "key", "ctrl+a");
         Thread.Sleep(200);
-        Desktop.Chord(chord, holdMs: 40);
+        if (reacted == null)
+        {
+            Desktop.Chord(chord, holdMs: 40);
+            return;
+        }
+        Desktop.Run("xdotool", "keydown", chord);
+        Desktop.WaitUntil(reacted, "the copy");
+        Desktop.Run("xdotool", "keyup", chord);
     }
 
     [Fact]
@@ -56,7 +67,7 @@ public sealed class FeatureTests : IDisposable
         try
         {
             var field = _desktop.TextField("um this is wrong, you need to redo it");
-            SelectAllAndPress("ctrl+shift+r");
+            SelectAllAndPress("ctrl+shift+r", () => _clipboard.GetTextAsync().Result == "um this is wrong, you need to redo it");
             Desktop.WaitUntil(() => _clipboard.GetTextAsync().Result!.StartsWith("Hey!"), "the rewrite");
             Assert.Equal("Hey! This is wrong, you need to redo it. Thanks so much!", Desktop.FieldText(field));
 
@@ -64,8 +75,7 @@ public sealed class FeatureTests : IDisposable
             {
                 await _clipboard.SetTextAsync("kept");
                 field = _desktop.TextField(text);
-                SelectAllAndPress("ctrl+shift+r");
-                Desktop.WaitUntil(() => _desktop.Log("notifications.log").Contains(notice), notice);
+                SelectAllAndPress("ctrl+shift+r", () => _desktop.Log("notifications.log").Contains(notice));
                 Assert.Equal("kept", await _clipboard.GetTextAsync());
                 Desktop.FieldText(field);
             }
@@ -93,7 +103,7 @@ public sealed class FeatureTests : IDisposable
             var field = _desktop.TextField("i think we ship friday");
             SelectAllAndPress("ctrl+shift+r");
             await Task.Delay(1500);
-            SelectAllAndPress("ctrl+alt+t");
+            SelectAllAndPress("ctrl+alt+t", () => _clipboard.GetTextAsync().Result == "i think we ship friday");
             Desktop.WaitUntil(() => _clipboard.GetTextAsync().Result!.EndsWith("!"), "the rewrite");
             Assert.Equal("We ship friday!", Desktop.FieldText(field));
         }

@@ -100,6 +100,8 @@ public sealed class Desktop : IDisposable
     {
         var text = new System.Text.StringBuilder();
         field.OutputDataReceived += (_, e) => { if (e.Data != null) lock (text) text.Append(e.Data); };
+        // A paste the app has just sent may still be on its way.
+        Thread.Sleep(500);
         Run("xdotool", "key", "Return");
         if (field.WaitForExit(5000)) field.WaitForExit();
         lock (text) return text.ToString();
