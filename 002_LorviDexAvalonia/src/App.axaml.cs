@@ -561,7 +561,9 @@ public class App : Application
           sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<LorviDex.Avalonia.Services.ExplainerFeature>>()));
 
       // Remote control server on port 38450, driving the desktop controller.
-      services.AddSingleton<ILorviDexController, LorviDexController>();
+      // Its open-settings callback takes the tray's Settings... path on the UI thread.
+      services.AddSingleton<ILorviDexController>(sp => ActivatorUtilities.CreateInstance<LorviDexController>(sp,
+          new Action(() => global::Avalonia.Threading.Dispatcher.UIThread.Invoke(() => _trayIconViewModel?.OpenSettingsCommand.Execute(null)))));
       // The server is only constructed here. It starts listening when StartRecordingServicesAsync
       // calls Start after sign-in, and it is stopped and disposed on shutdown.
       services.AddSingleton<IRemoteControlServer>(sp => new RemoteControlServer(

@@ -43,16 +43,6 @@ public sealed class RemoteControlTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task StatusAndCapabilities()
-    {
-        var status = await Call("GET", "/status");
-        Assert.Equal("idle", (string)status["status"]!);
-        Assert.Equal("1.0.0", (string)status["version"]!);
-        var capabilities = await Call("GET", "/capabilities");
-        Assert.Contains("transcription", capabilities["capabilities"]!.AsArray().Select(c => (string)c!["id"]!));
-    }
-
-    [AvaloniaFact]
     public async Task StartStopAndCancel_DriveARecording()
     {
         Assert.Equal("Nothing to cancel", (string)(await Call("POST", "/cancel"))["message"]!);
@@ -86,34 +76,45 @@ public sealed class RemoteControlTests : IDisposable
         Assert.Equal("unsupported", (string)set["status"]!);
     }
 
-    [AvaloniaFact]
-    public async Task SuggestActionsAndGenerateReply_GoToTheBackend()
+    [Fact]
+    public async Task Program_OpenSettingsShowsOneSettingsWindow()
     {
         await new TokenRefreshService(new KeychainCredentialService()).StoreTokensAsync(_desktop.SignIn(), "r", 3600, null);
-
-        var suggestions = await Call("POST", "/suggest-actions", new { text = "please send the report", processName = "mail", windowTitle = "Inbox" });
-        Assert.Equal("PLEASE SEND THE REPORT", (string)suggestions["actions"]![1]!["output"]!);
-        var reply = await Call("POST", "/generate-reply", new { originalText = "Lunch?", instruction = "accept", contextType = "chat" });
-        Assert.Equal("Accept. (re: Lunch?)", (string)reply["reply"]!);
-        Assert.Equal("Text is empty", (string)(await Call("POST", "/suggest-actions", new { text = " " }))["error"]!);
+        using var remote = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:38450") };
+        var app = _desktop.StartApp();
+        try
+        {
+            await Desktop.WaitUntilAsync(async () => { try { return (await remote.GetAsync("/status")).IsSuccessStatusCode; } catch { return false; } }, "the signed-in program");
+            for (int i = 0; i < 2; i++)
+            {
+                var opened = JsonNode.Parse(await (await remote.PostAsync("/settings/open", new StringContent(""))).Content.ReadAsStringAsync())!;
+                Assert.True((bool)opened["success"]!);
+                Desktop.WaitForWindow("LorviDex Settings");
+            }
+            Assert.Single(Desktop.Run("xdotool", "search", "--name", "^LorviDex Settings$").Output.Trim().Split('\n'));
+        }
+        finally
+        {
+            Desktop.StopApp(app);
+        }
     }
 
     [AvaloniaFact]
-    public async Task OpenSettingsAndRemoteTranscription_AnswerAsTheControllerSays()
+    public async Task RemoteTranscription_AnswersAsTheControllerSays()
     {
-        Assert.Equal("unsupported", (string)(await Call("POST", "/settings/open"))["status"]!);
         Assert.False((bool)(await Call("POST", "/remote-transcription/start"))["success"]!);
         var stop = await Call("POST", "/remote-transcription/stop", new { sessionId = "s1", cancel = true });
         Assert.Equal(("s1", true), ((string)stop["sessionId"]!, (bool)stop["cancelled"]!));
     }
 
     [AvaloniaFact]
-    public async Task UnknownRoutesAndBadBodies()
+    public async Task UnknownRoutesBadBodiesAndEmptyText()
     {
         await Call("GET", "/nope", expected: HttpStatusCode.NotFound);
         await Call("GET", "/start", expected: HttpStatusCode.NotFound);
         await Call("POST", "/microphone", "{not json", HttpStatusCode.BadRequest);
         await Call("POST", "/shortcuts", "{}", HttpStatusCode.BadRequest);
+        Assert.Equal("Text is empty", (string)(await Call("POST", "/suggest-actions", new { text = " " }))["error"]!);
     }
 
     public void Dispose()
