@@ -23,13 +23,15 @@ public partial class SettingsViewModel : ObservableObject
     private readonly ILogger<SettingsViewModel>? _logger;
     private readonly IStartupService? _startupService;
     private readonly IThemeService? _themeService;
-    private readonly INotificationService? _notifications;
-    private readonly IHotkeyService? _hotkeyService;
     private IAudioRecordingService? _audioService;
     private TokenRefreshService? _tokenService;
     private ISubscriptionApiClient? _subscriptionClient;
     private SettingsModel _settings = new();
 
+    /// <summary>
+    /// The settings window passes null for <paramref name="notifications"/> and
+    /// <paramref name="hotkeyService"/>; nothing here uses them.
+    /// </summary>
     public SettingsViewModel(
         ISettingsService settingsService,
         ILogger<SettingsViewModel>? logger,
@@ -47,8 +49,6 @@ public partial class SettingsViewModel : ObservableObject
         _audioService = audioService;
         _tokenService = tokenService;
         _subscriptionClient = subscriptionClient;
-        _notifications = notifications;
-        _hotkeyService = hotkeyService;
         _themeService = themeService;
     }
 
@@ -198,14 +198,9 @@ public partial class SettingsViewModel : ObservableObject
     [RelayCommand]
     private Task CaptureExplainerHotkeyAsync() => CaptureAsync(h => ExplainerHotkey = h);
 
-    /// <summary>
-    /// While the dialog listens, the recording hotkey is unregistered so the chord being typed does
-    /// not start a recording; the app registers it again when the window closes.
-    /// </summary>
     private async Task CaptureAsync(Action<HotkeyDescriptor> apply)
     {
         if (HotkeyCaptureProvider == null) return;
-        if (_hotkeyService != null) await _hotkeyService.UnregisterHotkeyAsync("start-recording");
         var captured = await HotkeyCaptureProvider();
         if (captured is { } chord)
         {
@@ -244,11 +239,7 @@ public partial class SettingsViewModel : ObservableObject
             _logger?.LogWarning(ex, "Launch at login could not be changed");
         }
 
-        if (!_settingsService.SaveSettings(_settings))
-        {
-            _ = _notifications?.ShowNotificationAsync("LorviDex", "Settings could not be saved.");
-            return;
-        }
+        if (!_settingsService.SaveSettings(_settings)) return;
         SettingsSaved?.Invoke(this, EventArgs.Empty);
     }
 

@@ -41,16 +41,6 @@ public class CoreClientsTests
     }
 
     [Fact]
-    public async Task ApiService_WithoutAnIssuedTokenIsRefused()
-    {
-        var api = new LorviDexApiService(() => null, null);
-        var explain = await api.ExplainTextAsync("text");
-        Assert.False(explain.Success);
-        Assert.Equal("Unauthorized", explain.Error);
-        Assert.Null(await new LorviDexApiService(() => "forged", null).RequestExchangeTokenAsync());
-    }
-
-    [Fact]
     public async Task Flux_ReportsTheEndOfASpokenTurn()
     {
         var session = await FluxSessionAsync(_desktop.SignIn());

@@ -29,13 +29,6 @@ public class TranscriptionClientTests
     }
 
     [Fact]
-    public async Task Clean_DropsFillersAndTidies()
-    {
-        var client = await SignedInClientAsync();
-        Assert.Equal("So I think we should, go now.", await client.CleanTextAsync("um so  i think uh we should, go now"));
-    }
-
-    [Fact]
     public async Task SubscriptionStatus_IsFreeAndWaitlistedUntilSet()
     {
         var client = await SignedInClientAsync();

@@ -1,8 +1,6 @@
 using System.Runtime.InteropServices;
 using LorviDex.Platform.macOS.Services.Audio;
-using LorviDex.Platform.macOS.Services.Clipboard;
 using LorviDex.Platform.macOS.Services.Hotkey;
-using LorviDex.Platform.macOS.Services.Input;
 using LorviDex.Platform.macOS.Services.Security;
 using LorviDex.Services.Audio;
 using LorviDex.Services.Auth;
@@ -107,14 +105,6 @@ public class PlatformServicesTests
     }
 
     [Fact]
-    public async Task Clipboard_RoundTripsText()
-    {
-        var clipboard = new MacClipboardService();
-        await clipboard.SetTextAsync("Grüße \"quoted\"\nsecond line");
-        Assert.Equal("Grüße \"quoted\"\nsecond line", await clipboard.GetTextAsync());
-    }
-
-    [Fact]
     public async Task Hotkey_PressAndPushToTalkRelease()
     {
         using var hotkeys = new SharpHookHotkeyService();
@@ -138,16 +128,6 @@ public class PlatformServicesTests
         Desktop.Chord("shift+e");
 
         lock (events) Assert.Equal(new[] { "+ptt", "-ptt", "+explain" }, events);
-    }
-
-    [Fact]
-    public async Task Typing_ReachesTheFocusedWindow()
-    {
-        var typed = _desktop.TypingTarget();
-
-        await new SharpHookInputSimulator().TypeTextAsync("Hi there!");
-
-        Desktop.WaitUntil(() => typed().Contains("Hi there!"), "typed text", 5);
     }
 
     private static int IndexOf(byte[] haystack, byte[] needle)

@@ -2,7 +2,6 @@ namespace LorviDex.Services.Flux;
 
 public enum FluxConnectionState
 {
-    Disconnected,
     Connecting,
     Connected,
     Error
