@@ -159,7 +159,7 @@ public class DictationTests
         var app = _desktop.StartApp();
         try
         {
-            await Desktop.WaitUntilAsync(async () => { try { return (bool)(await RemoteStatusAsync(remote))["authenticated"]!; } catch { return false; } }, "the signed-in program");
+            await Desktop.WaitForSignedInProgramAsync(remote);
             await Task.Delay(1000);
             Desktop.Chord("ctrl+alt+space");
             Desktop.WaitUntil(() => _desktop.Log("browser.log").Contains("https://account.example/account?t="), "the account page");
@@ -168,7 +168,7 @@ public class DictationTests
 
             _desktop.Account(new { inviteState = "accepted" });
             app = _desktop.StartApp();
-            await Desktop.WaitUntilAsync(async () => { try { return (bool)(await RemoteStatusAsync(remote))["authenticated"]!; } catch { return false; } }, "the signed-in program");
+            await Desktop.WaitForSignedInProgramAsync(remote);
             await Task.Delay(1000);
             Desktop.Chord("ctrl+alt+space");
             await Desktop.WaitUntilAsync(async () => (bool)(await RemoteStatusAsync(remote))["recording"]!, "the toggled recording");

@@ -84,7 +84,7 @@ public sealed class RemoteControlTests : IDisposable
         var app = _desktop.StartApp();
         try
         {
-            await Desktop.WaitUntilAsync(async () => { try { return (await remote.GetAsync("/status")).IsSuccessStatusCode; } catch { return false; } }, "the signed-in program");
+            await Desktop.WaitForSignedInProgramAsync(remote);
             for (int i = 0; i < 2; i++)
             {
                 var opened = JsonNode.Parse(await (await remote.PostAsync("/settings/open", new StringContent(""))).Content.ReadAsStringAsync())!;

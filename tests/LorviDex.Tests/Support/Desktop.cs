@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Net.Http.Json;
 
 namespace LorviDex.Tests.Support;
 
@@ -221,6 +222,10 @@ public sealed class Desktop : IDisposable
             await Task.Delay(100);
         }
     }
+
+    /// <summary>Waits until the started program's remote-control server reports it signed in.</summary>
+    public static Task WaitForSignedInProgramAsync(HttpClient remote)
+        => WaitUntilAsync(async () => { try { return (bool)(await remote.GetFromJsonAsync<System.Text.Json.Nodes.JsonObject>("/status"))!["authenticated"]!; } catch { return false; } }, "the signed-in program");
 
     private static string FindRepoRoot()
     {
