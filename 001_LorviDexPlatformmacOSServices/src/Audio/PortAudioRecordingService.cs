@@ -166,6 +166,7 @@ public class PortAudioRecordingService : IAudioRecordingService
             {
                 _isRecording = false;
                 _logger?.LogError(ex, "PortAudio error starting recording: {Message}", ex.Message);
+                ReleaseAfterFailure();
                 RecordingError?.Invoke(this, new AudioRecordingError($"Failed to start recording: {ex.Message}", AudioRecordingErrorType.DriverError, ex));
                 return false;
             }
@@ -219,6 +220,7 @@ public class PortAudioRecordingService : IAudioRecordingService
             catch (Exception ex)
             {
                 _logger?.LogError(ex, "Error stopping recording: {Message}", ex.Message);
+                ReleaseAfterFailure();
                 RecordingError?.Invoke(this, new AudioRecordingError($"Error stopping recording: {ex.Message}", AudioRecordingErrorType.DriverError, ex));
                 return new AudioRecordingResult(Array.Empty<byte>(), TimeSpan.Zero, SampleRate, Channels);
             }
@@ -257,6 +259,7 @@ public class PortAudioRecordingService : IAudioRecordingService
             catch (Exception ex)
             {
                 _logger?.LogWarning(ex, "Error during recording cancellation: {Message}", ex.Message);
+                ReleaseAfterFailure();
             }
         });
     }
@@ -314,6 +317,21 @@ public class PortAudioRecordingService : IAudioRecordingService
         }
 
         return PortAudio.DefaultInputDevice;
+    }
+
+    /// <summary>
+    /// Releases the stream and buffer after a failed start, stop or cancel: the flag is clear by
+    /// then, so no later stop or cancel call would release them.
+    /// </summary>
+    private void ReleaseAfterFailure()
+    {
+        try { _stream?.Dispose(); } catch { /* ignore */ }
+        _stream = null;
+        lock (_lock)
+        {
+            _audioBuffer?.Dispose();
+            _audioBuffer = null;
+        }
     }
 
     /// <summary>
