@@ -66,9 +66,6 @@ public sealed class ExplainerFeature : IDisposable
     private int _inFlight;
     private bool _started;
     private bool _disposed;
-    private string? _lastSelectedText;
-    private ExplainerPopupViewModel? _currentPopupVm;
-    private Window? _currentPopupWindow;
 
     public ExplainerFeature(
         IHotkeyService hotkeyService,
@@ -190,27 +187,24 @@ public sealed class ExplainerFeature : IDisposable
             return;
         }
 
-        // This is kept for OnCustomInstructionSubmitted, which transforms this text. A later press
-        // replaces it even if an older popup is still open.
-        _lastSelectedText = selected;
-
         // 2. Create popup view model and open the popup
         var vm = new ExplainerPopupViewModel();
-        _currentPopupVm = vm;
 
         // Wire chip clicks → clipboard write
         vm.ChipClicked += OnChipClicked;
 
-        // Wire custom instruction → call transform API
-        vm.CustomInstructionSubmitted += OnCustomInstructionSubmitted;
+        // Wire custom instruction → call transform API on this popup's selection, even after a
+        // later press opened another popup
+        vm.CustomInstructionSubmitted += (s, instruction) => OnCustomInstructionSubmitted(s, instruction, selected);
 
         // Wire dismiss → close window
+        Window? window = null;
         vm.DismissRequested += (_, _) =>
         {
-            // This closes whichever window is current when the posted action runs.
+            // This closes this popup's own window, even after a later press opened another.
             Dispatcher.UIThread.Post(() =>
             {
-                _currentPopupWindow?.Close();
+                window?.Close();
             });
         };
 
@@ -223,8 +217,8 @@ public sealed class ExplainerFeature : IDisposable
                 _logger?.LogWarning("ExplainerFeature has no popup factory — no UI will be shown");
                 return;
             }
-            _currentPopupWindow = _popupFactory(vm);
-            _currentPopupWindow.Show();
+            window = _popupFactory(vm);
+            window.Show();
         });
 
         // 3. Kick off parallel API calls (don't await one before starting the other)
@@ -274,16 +268,17 @@ public sealed class ExplainerFeature : IDisposable
     {
         if (string.IsNullOrEmpty(chip.Output)) return;
         await _clipboard.SetTextAsync(chip.Output);
-        // The chip is marked by Id on the UI thread, only after the clipboard write has completed.
-        Dispatcher.UIThread.Post(() => _currentPopupVm?.MarkChipCopied(chip.Id));
+        // The chip is marked by Id in the popup it was clicked in, on the UI thread, only after the
+        // clipboard write has completed.
+        Dispatcher.UIThread.Post(() => (sender as ExplainerPopupViewModel)?.MarkChipCopied(chip.Id));
     }
 
-    private async void OnCustomInstructionSubmitted(object? sender, string instruction)
+    private async void OnCustomInstructionSubmitted(object? sender, string instruction, string selectedText)
     {
-        if (string.IsNullOrEmpty(_lastSelectedText)) return;
+        if (string.IsNullOrEmpty(selectedText)) return;
         try
         {
-            var result = await _apiService.TransformTextAsync(_lastSelectedText, "custom", instruction: instruction);
+            var result = await _apiService.TransformTextAsync(selectedText, "custom", instruction: instruction);
             // A failed or empty transform changes nothing, so the clipboard and popup keep their
             // contents. Exceptions are only logged.
             if (result.Success && !string.IsNullOrEmpty(result.Result))
@@ -291,7 +286,7 @@ public sealed class ExplainerFeature : IDisposable
                 // Strip any stray AI markers from the transform output
                 var cleaned = AiMarkerStripper.TryStrip(result.Result);
                 await _clipboard.SetTextAsync(cleaned);
-                Dispatcher.UIThread.Post(() => _currentPopupVm?.SetCustomInstructionResult(cleaned));
+                Dispatcher.UIThread.Post(() => (sender as ExplainerPopupViewModel)?.SetCustomInstructionResult(cleaned));
             }
         }
         catch (Exception ex)
@@ -317,5 +312,7 @@ public sealed class ExplainerFeature : IDisposable
         if (_disposed) return;
         _disposed = true;
         try { _hotkeyService.HotkeyPressed -= OnHotkeyPressed; } catch { }
+        // Disposing without StopAsync also gives up the global hotkey.
+        _ = StopAsync();
     }
 }

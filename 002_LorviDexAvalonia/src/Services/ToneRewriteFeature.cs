@@ -229,5 +229,7 @@ public sealed class ToneRewriteFeature : IDisposable
         _disposed = true;
 
         try { _hotkeyService.HotkeyPressed -= OnHotkeyPressed; } catch { /* ignore */ }
+        // Disposing without StopAsync also gives up the global hotkey.
+        _ = StopAsync();
     }
 }

@@ -229,10 +229,12 @@ public class TranscriptionPipeline
     /// </summary>
     private async void OnAudioChunkAvailable(object? sender, AudioChunkEventArgs e)
     {
-        // Chunks that arrive after cleanup find no connected service and are dropped.
-        if (_fluxService?.IsConnected == true)
+        // Chunks that arrive after cleanup find no connected service and are dropped. The field is
+        // read once, since cleanup on another thread may clear it between the check and the send.
+        var fluxService = _fluxService;
+        if (fluxService?.IsConnected == true)
         {
-            await _fluxService.SendAudioChunkAsync(e.Data, e.ByteCount);
+            await fluxService.SendAudioChunkAsync(e.Data, e.ByteCount);
         }
     }
 

@@ -139,15 +139,25 @@ public sealed class FeatureTests : IDisposable
             vm.ClickChipCommand.Execute(chip);
             await Desktop.WaitUntilAsync(() => Task.FromResult(chip.IsCopied), "the copied chip");
             Assert.Equal("PLEASE SEND ME THE QUARTERLY REPORT", await _clipboard.GetTextAsync());
+            Desktop.FieldText(field);
+
+            // A later press opens a second popup; the first keeps its selection and its window.
+            field = _desktop.TextField("thanks for the quick reply");
+            await Task.Run(() => SelectAllAndPress("ctrl+shift+e"));
+            await Desktop.WaitUntilAsync(() => Task.FromResult(popups.Count == 2 && popups[1].Chips.Count > 0), "the second popup");
+            Desktop.FieldText(field);
 
             vm.CustomInstruction = "shorten it";
             vm.SubmitCustomInstructionCommand.Execute(null);
             await Desktop.WaitUntilAsync(() => Task.FromResult(vm.CustomInstructionResult != null), "the custom result");
+            Assert.Equal("Please send me the quarterly report.", vm.CustomInstructionResult);
             Assert.Equal(vm.CustomInstructionResult, await _clipboard.GetTextAsync());
+            Assert.Null(popups[1].CustomInstructionResult);
 
             vm.DismissCommand.Execute(null);
             await Desktop.WaitUntilAsync(() => Task.FromResult(!windows[0].IsVisible), "the dismissed popup");
-            Desktop.FieldText(field);
+            Assert.True(windows[1].IsVisible);
+            popups[1].DismissCommand.Execute(null);
 
             field = _desktop.TextField("");
             await Task.Run(() => SelectAllAndPress("ctrl+shift+e"));

@@ -69,7 +69,8 @@ public sealed class DeepgramFluxService : IDeepgramFluxService
     {
         if (IsConnected)
         {
-            _client!.Send(data.AsSpan(0, count).ToArray());
+            // Dispose on another thread may clear the client after the check.
+            _client?.Send(data.AsSpan(0, count).ToArray());
         }
         return Task.CompletedTask;
     }
