@@ -115,7 +115,7 @@ public sealed class Desktop : IDisposable
     }
 
     /// <summary>Starts the program itself on the Xvfb display, as the README's command does.</summary>
-    public Process StartApp() => Start("dotnet", Path.Combine(RepoRoot, "002_LorviDexAvalonia", "bin",
+    public Process StartApp() => Start("dotnet", Path.Combine(RepoRoot, "LorviDex.Avalonia", "bin",
         Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/')))!, "net10.0", "LorviDex.Avalonia.dll"));
 
     /// <summary>Waits for a window with exactly this title and returns its id.</summary>
