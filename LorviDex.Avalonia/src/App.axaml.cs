@@ -26,7 +26,6 @@ using LorviDex.Platform.macOS.Services.Permissions;
 using LorviDex.Platform.macOS.Services.Platform;
 using LorviDex.Platform.macOS.Services.Startup;
 using LorviDex.Services.Security;
-using LogCore = LorviDex.Logging;
 
 namespace LorviDex.Avalonia;
 
@@ -640,8 +639,8 @@ public class App : Application
           // Wire it into the controller so the remote-control server can
           // drive explains.
           if (Services?.GetService<LorviDex.Services.Controller.ILorviDexController>()
-              is LorviDex.Avalonia.Services.LorviDexController tkc)
-            tkc.SetExplainerInvoker(() => explainer.InvokeFromControllerAsync());
+              is LorviDex.Avalonia.Services.LorviDexController controller)
+            controller.SetExplainerInvoker(() => explainer.InvokeFromControllerAsync());
         }
         else
         {
@@ -676,8 +675,7 @@ public class App : Application
       var key = settings?.RecordingHotkeyKey ?? KeyCode.Space;
       var modifiers = settings?.RecordingHotkeyModifiers
         ?? (ModifierKeys.Control | ModifierKeys.Alt);
-      var isPttValue = settings?.IsPushToTalk ?? true;
-      var mode = isPttValue
+      var mode = (settings?.IsPushToTalk ?? true)
         ? HotkeyMode.PushToTalk
         : HotkeyMode.Toggle;
 

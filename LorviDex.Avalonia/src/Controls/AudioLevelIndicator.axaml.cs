@@ -25,7 +25,7 @@ public partial class AudioLevelIndicator : UserControl
     {
         InitializeComponent();
 
-        for (int i = 0; i < 8; i++)
+        for (int i = 0; i < _bars.Length; i++)
         {
             // Names must match Bar0 through Bar7 in the XAML.
             _bars[i] = this.FindControl<Border>($"Bar{i}")!;
@@ -47,9 +47,9 @@ public partial class AudioLevelIndicator : UserControl
         // Clamping keeps activeCount within 0 to 8.
         level = Math.Clamp(level, 0f, 1f);
         // Truncates, so 0.5 lights 4 bars and 0.99 lights 7; only a full 1.0 lights all eight.
-        int activeCount = (int)(level * 8);
+        int activeCount = (int)(level * _bars.Length);
 
-        for (int i = 0; i < 8; i++)
+        for (int i = 0; i < _bars.Length; i++)
         {
             if (_bars[i] != null)
             {

@@ -119,7 +119,7 @@ public class TranscriptionPipeline
         if (_stateMachine.IsRecording || _stateMachine.IsProcessing)
             return false;
 
-        // PER-226: snapshot the foreground app (bundle id / process id) BEFORE
+        // Snapshot the foreground app (bundle id / process id) BEFORE
         // recording starts, so the paste can be sent back to it afterwards.
         _pasteTarget = _foregroundApp.Capture();
         if (_pasteTarget is not null)
@@ -378,7 +378,7 @@ public class TranscriptionPipeline
         // Clean up Flux first
         CleanupFluxService();
 
-        // PER-226: drop the captured foreground token. We do not call any restore
+        // Drop the captured foreground token. We do not call any restore
         // because recording was aborted before the paste step.
         _pasteTarget = null;
 
@@ -483,7 +483,7 @@ public class TranscriptionPipeline
                 finalText = cleaned ?? rawText;
             }
 
-            // PER-226: hand control back to the app the user was dictating into,
+            // Hand control back to the app the user was dictating into,
             // by re-activating the captured bundle id / process id, BEFORE any
             // simulated input. If the restore fails or returns false we still
             // proceed with the simulated paste: the user might be in a
